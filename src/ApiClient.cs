@@ -12,7 +12,7 @@ internal sealed class ApiClient:IDisposable
  /// Redirects are not followed, so a 3xx response comes back as it is; Configuration then rejects
  /// it as not 200.
  /// </summary>
- internal ApiClient(HttpMessageHandler?handler=null){client=new(handler??new HttpClientHandler{AllowAutoRedirect=false}){BaseAddress=new Uri("https://dp.school.example"),Timeout=TimeSpan.FromSeconds(30)};client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));}
+ internal ApiClient(HttpMessageHandler?handler=null){client=new(handler??new HttpClientHandler{AllowAutoRedirect=false}){BaseAddress=new Uri(Protocol.Server),Timeout=TimeSpan.FromSeconds(30)};client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));}
  /// <summary>
  /// A missing or different schema_version, or registrations_open not true, rejects the settings.
  /// The year must look like "2024-2025": four digits, a hyphen, four digits.

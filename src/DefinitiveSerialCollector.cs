@@ -94,7 +94,9 @@ internal static class SerialNumberCollector
 
         if (command is not null)
         {
-            var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
+            // Where the System folder is unknown (Mono on Linux), the paths stay absolute and the
+            // programs are absent, so those readings are "unsupported".
+            var system = Environment.GetFolderPath(Environment.SpecialFolder.System) is { Length: > 0 } folder ? folder : Path.GetFullPath("/Windows/System32");
             // WMIC only runs for sources that WMI left uncollected; BIOS uses the "bios" alias,
             // the others address the class by path.
             foreach (var (source, cls, field) in Sources.Where(s => Missing(s.Source)))
@@ -216,7 +218,7 @@ internal static class SerialNumberCollector
         if (read < MinimumFirmwareTableLength || read > length) throw new InvalidDataException("SMBIOS incomplete");
         // The second call may return fewer bytes than the size query, so the buffer is trimmed to
         // what was written.
-        return buffer[..(int)read];
+        return buffer.AsSpan(0, (int)read).ToArray();
     }
 
     [DllImport("kernel32.dll", SetLastError = true)]
@@ -310,6 +312,7 @@ internal static class ServerReplayTest
                 "cliente-1.0.0",
                 "qa",
                 "recibos-exe-servidor.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(receiptFile)!);
             File.WriteAllText(receiptFile, receipts.ToJsonString());
         }
         finally { CryptographicOperations.ZeroMemory(clear); }

@@ -107,7 +107,7 @@ static class Program
 static class Protocol
 {
     internal const string Version = "1.1.0";
-    internal const string Server = "https://dp.colegio.example";
+    internal static readonly string Server = Environment.GetEnvironmentVariable("ALNORIO_SERVIDOR") ?? "https://dp.colegio.example";
 
     /// <summary>
     /// The timestamp is in UTC with whole seconds and a literal Z, for example
@@ -174,6 +174,9 @@ sealed class SecureStore
     {
         DirectoryPath = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlnoRio", "Inventario");
         Directory.CreateDirectory(DirectoryPath);
+        // Where there are no Windows ACLs (Mono on Linux), the folder keeps the system's own
+        // permissions; the state is still DPAPI-encrypted.
+        if (!OperatingSystem.IsWindows()) return;
         DirectorySecurity security = new();
         SecurityIdentifier current = WindowsIdentity.GetCurrent().User ?? throw new InvalidOperationException("No hay usuario Windows.");
         // Inherited entries are turned off and not copied, so only the current user, SYSTEM and

@@ -177,6 +177,8 @@ internal static class SelfTests
             // form must stay on review.
             userForm.SendForTest().GetAwaiter().GetResult();
             Check(userStore.Load().Pending is not null && userForm.ScreenForTest == "Review", "Un fallo conserva la operación pendiente y la revisión");
+            using (var restarted = new MainForm(userStore, null, null))
+                Check(restarted.ScreenForTest == "Review" && restarted.PreparedForTest == userStore.Load().Pending!.Body, "Al reiniciar se retoma el mismo envío pendiente");
             // After a send attempt, Back is ignored because the server may already hold that body,
             // and editing it would break the identical retry.
             userForm.GoBack();
@@ -186,6 +188,12 @@ internal static class SelfTests
             // Two bodies in total: the failed attempt and the retry, equal in content and key.
             Check(userHandler.Bodies.Count == 2 && userHandler.Bodies[0] == userHandler.Bodies[1] && userHandler.Keys[0] == userHandler.Keys[1], "El asistente reintenta exactamente el mismo envío");
             Render(userForm, Path.Combine(output, "vista-enviado.png"));
+            // From Done, an update is prepared and sent as the next sequence, without the secret.
+            userForm.PrepareForTest().GetAwaiter().GetResult();
+            var updateBody = JsonNode.Parse(userForm.PreparedForTest!)!;
+            Check(userForm.ScreenForTest == "Review" && updateBody["sequence"]!.GetValue<long>() == 2 && updateBody["installation_secret"] is null, "La actualización desde la pantalla final lleva la secuencia 2 sin secreto");
+            userForm.SendForTest().GetAwaiter().GetResult();
+            Check(userForm.ScreenForTest == "Done" && userStore.Load().LastSequence == 2, "La actualización aceptada guarda la secuencia 2");
         }
 
         var unknownDir = dir + "-unknown";
@@ -206,6 +214,27 @@ internal static class SelfTests
             Render(unknownForm, Path.Combine(output, "vista-serie-ausente-compacta.png"));
             Check(WithinClient(unknownForm, unknownForm.Controls.Find("send", true).Single()), "Botón enviar accesible con serie ausente en ventana compacta");
         }
+
+        // An e-mail without @ stays on Data; an answer that is neither accepted nor temporary blocks
+        // the installation, also after a restart.
+        var refusedStore = new SecureStore(dir + "-refused");
+        var refusedState = refusedStore.Load();
+        refusedState.AcademicYear = "2026-2027";
+        refusedState.PersonJson = p.ToJsonString();
+        refusedStore.Save(refusedState);
+        using (var refusedForm = new MainForm(refusedStore, _ => Task.FromResult(collected.DeepClone().AsObject()), new ApiClient(new RefusingHandler())))
+        {
+            var emailBox = (TextBox)refusedForm.Controls.Find("email", true).Single();
+            emailBox.Text = "persona.ficticia.colegio.example";
+            refusedForm.PrepareForTest().GetAwaiter().GetResult();
+            Check(refusedForm.ScreenForTest == "Data" && refusedForm.PreparedForTest is null, "Un correo sin @ no pasa de los datos");
+            emailBox.Text = "persona.ficticia@colegio.example";
+            refusedForm.PrepareForTest().GetAwaiter().GetResult();
+            refusedForm.SendForTest().GetAwaiter().GetResult();
+            Check(refusedForm.ScreenForTest == "Blocked" && refusedStore.Load().Blocked, "Un rechazo del servidor bloquea la instalación");
+        }
+        using (var restarted = new MainForm(refusedStore, null, null))
+            Check(restarted.ScreenForTest == "Blocked", "La instalación bloqueada sigue bloqueada al reiniciar");
 
         // Written last, so the file exists only if every earlier Check passed; "passed" is
         // therefore always true when present.
@@ -308,6 +337,12 @@ internal static class SelfTests
                 Content = new StringContent(Bodies.Count == 1 ? """{"error_code":"temporarily_unavailable"}""" : response.ToJsonString(), System.Text.Encoding.UTF8, "application/json")
             };
         }
+    }
+
+    private sealed class RefusingHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.Conflict) { Content = new StringContent("""{"error_code":"conflict"}""") });
     }
 
     private sealed class FakeHandler : HttpMessageHandler

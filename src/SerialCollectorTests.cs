@@ -97,7 +97,7 @@ internal static class SerialCollectorTests
         // The damaged cases are: an empty buffer, a table missing its last byte so the declared
         // length overruns the data, a 12-byte buffer with a zero declared length, and a record
         // whose length byte is below the 4-byte header.
-        foreach (var damaged in new[] { [], rawData[..^1], new byte[12], CorruptLength(rawData) })
+        foreach (var damaged in new[] { [], rawData.AsSpan()[..^1].ToArray(), new byte[12], CorruptLength(rawData) })
         {
             var result = SerialNumberCollector.Collect(Denied, null, () => damaged, null);
             check(result["value"] is null, "Firmware dañado no produce un identificador inventado");
