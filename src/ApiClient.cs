@@ -23,8 +23,10 @@ internal sealed class ApiClient:IDisposable
 // calls are sent without a bearer token.
 request.Headers.Add("Idempotency-Key",operation.Key);if(!operation.Registration)request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",secret);
 request.Content=new StringContent(operation.Body,Encoding.UTF8,"application/json");
-// Non-success statuses are returned to the caller, not thrown.
-using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);var body=JsonNode.Parse(await ReadSmall(response,token))!.AsObject();
+// Non-success statuses are returned to the caller, not thrown; when their body is not a JSON object,
+// with an empty one.
+using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);var text=await ReadSmall(response,token);JsonObject body;
+try{body=JsonNode.Parse(text)!.AsObject();}catch(Exception)when(!response.IsSuccessStatusCode){body=new();}
 return new((int)response.StatusCode,body);
 }
  private static async Task<string>ReadSmall(HttpResponseMessage response,CancellationToken token){using var stream=await response.Content.ReadAsStreamAsync(token);using var output=new MemoryStream();byte[]buffer=new byte[4096];int count;

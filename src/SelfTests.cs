@@ -70,6 +70,9 @@ internal static class SelfTests
             Check(handler.Uris.All(x => x == "https://dp.colegio.example/api/v1/registrations"), "Destino fijo HTTPS del colegio");
             Check(handler.Authorizations.All(x => x is null), "El alta no usa credenciales del panel");
         }
+        // A refusal whose body is empty is still returned as its status, not thrown.
+        using (var client = new ApiClient(new RefusingHandler("")))
+            Check(client.Send(state.Pending!, state.Secret, CancellationToken.None).GetAwaiter().GetResult().Status == 409, "Un rechazo sin cuerpo JSON devuelve su estado");
 
         state.DeviceId = Guid.NewGuid().ToString();
         // With LastSequence at 1 and a DeviceId set, Build must produce sequence 2 and switch to
@@ -339,10 +342,10 @@ internal static class SelfTests
         }
     }
 
-    private sealed class RefusingHandler : HttpMessageHandler
+    private sealed class RefusingHandler(string body = """{"error_code":"conflict"}""") : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.Conflict) { Content = new StringContent("""{"error_code":"conflict"}""") });
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.Conflict) { Content = new StringContent(body) });
     }
 
     private sealed class FakeHandler : HttpMessageHandler
