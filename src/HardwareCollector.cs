@@ -93,7 +93,7 @@ static class HardwareCollector
  try
  {
   string name=Text(reader("Win32_Processor",["Name"],"root\\cimv2",null).First(),"Name");
-  if(name.Length>0)root["processor"]=Reading("Win32_Processor",new JsonObject{["name"]=name,["architecture"]=System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant()});
+  if(name.Length>0)root["processor"]=Reading("Win32_Processor",new JsonObject{["name"]=name,["architecture"]=RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant()});
  }catch{}
  try
  {
@@ -101,7 +101,7 @@ static class HardwareCollector
   string version=Text(os,"Version",100),caption=Text(os,"Caption",100),build=Text(os,"BuildNumber",50);
   if(version.Length>0&&caption.Length>0&&build.Length>0)root["operating_system"]=Reading("Win32_OperatingSystem",
    new JsonObject{["version"]=version,["edition"]=caption,["build"]=build,
-   ["architecture"]=System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant()});
+   ["architecture"]=RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant()});
  }catch{}
  try
  {
@@ -145,7 +145,7 @@ static class HardwareCollector
    string model=Text(row,"Model");if(model.Length>0)disk["model"]=model;
    items.Add(disk);
   }
-  root["physical_disks"]=Reading("Win32_DiskDrive",items,true);(root["physical_disks"]!as JsonObject)!["enumeration_complete"]=complete;
+  root["physical_disks"]=Reading("Win32_DiskDrive",items,true);root["physical_disks"]!["enumeration_complete"]=complete;
  }catch{}
  try
  {
@@ -163,7 +163,7 @@ static class HardwareCollector
    if(size==0||free>size||id.Length==0||row.GetValueOrDefault("FreeSpace")==null){complete=false;continue;}
    items.Add(new JsonObject{["local_volume_key"]=id,["capacity_bytes"]=size,["free_bytes"]=free});
   }
-  root["volumes"]=Reading("Win32_LogicalDisk.fixed",items,true);(root["volumes"]!as JsonObject)!["enumeration_complete"]=complete;
+  root["volumes"]=Reading("Win32_LogicalDisk.fixed",items,true);root["volumes"]!["enumeration_complete"]=complete;
  }catch{}
  try{root["windows_binding"]=binding();}catch{}
  return root;
@@ -197,10 +197,10 @@ static class HardwareCollector
  try
  {
   // Standard error is drained too, so that a full error pipe cannot stall the child process.
-  if(process.Start()){var output_task=process.StandardOutput.ReadToEndAsync();process.StandardError.ReadToEndAsync();
+  if(process.Start()){var outputTask=process.StandardOutput.ReadToEndAsync();process.StandardError.ReadToEndAsync();
    // After 5 seconds the process tree is killed and the output stays empty. Output is also used
    // only on exit code 0.
-   if(process.WaitForExit(5000)){if(process.ExitCode==0)output=output_task.GetAwaiter().GetResult();}else{process.Kill(true);}}
+   if(process.WaitForExit(5000)){if(process.ExitCode==0)output=outputTask.GetAwaiter().GetResult();}else{process.Kill(true);}}
   // Oversized output is discarded and then parsed as empty, so every flag becomes null.
   if(output.Length>65536)output="";
   var value=ParseBinding(output,mdm);
@@ -209,6 +209,6 @@ static class HardwareCollector
   if(value["entra_joined"]==null&&value["domain_joined"]==null&&value["workplace_joined_current_user"]==null&&mdm=="unknown")return Missing("dsregcmd_and_mdm_api");
   return Reading("dsregcmd_and_mdm_api",value);
  }
- finally{process?.Dispose();}
+ finally{process.Dispose();}
     }
 }
