@@ -24,17 +24,17 @@ internal static class SelfTests
         var root = Environment.CurrentDirectory;
         var output = Path.Combine(root, "entregas", "cliente-1.1.0", "qa");
         Directory.CreateDirectory(output);
-        var person = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "ejemplos", "alta-simulada.json")))!.AsObject();
+        var example = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "ejemplos", "alta-simulada.json")))!.AsObject();
         // A unique directory per run keeps stored state and pending operations from earlier runs
         // out of the tests.
         var dir = Path.Combine(root, "tmp", "cliente-test-" + Guid.NewGuid().ToString("N"));
         var store = new SecureStore(dir);
         var state = store.Load();
         state.AcademicYear = "2026-2027";
-        var p = person["person"]!.AsObject();
-        var d = person["device"]!.AsObject();
+        var p = example["person"]!.AsObject();
+        var d = example["device"]!.AsObject();
         d["ownership"] = "alquiler";
-        var register = Protocol.Build(state, p, d, person["inventory"]!.AsObject());
+        var register = Protocol.Build(state, p, d, example["inventory"]!.AsObject());
         Check(register["installation_secret"]!.GetValue<string>() == state.Secret, "Credencial propia en el alta");
         Check(!register["weekly_tracking_enabled"]!.GetValue<bool>(), "No activa seguimiento");
         Check(register["sequence"]!.GetValue<long>() == 1, "Secuencia inicial");
@@ -78,7 +78,7 @@ internal static class SelfTests
         // With LastSequence at 1 and a DeviceId set, Build must produce sequence 2 and switch to
         // the update shape without the secret or person data.
         state.LastSequence = 1;
-        var update = Protocol.Build(state, p, d, person["inventory"]!.AsObject());
+        var update = Protocol.Build(state, p, d, example["inventory"]!.AsObject());
         Check(update["sequence"]!.GetValue<long>() == 2 && update["installation_secret"] is null && update["person"] is null, "Actualización sin cambio de persona ni secreto en cuerpo");
         var updateHandler = new FakeHandler();
         using (var client = new ApiClient(updateHandler))
@@ -134,7 +134,7 @@ internal static class SelfTests
         state.DeviceId = null;
         state.LastSequence = 0;
         store.Save(state);
-        using (var render = new MainForm(store, null!, null!))
+        using (var render = new MainForm(store, null, null))
         {
             Render(render, Path.Combine(output, "vista-programa.png"));
             Check(render.Controls.Count > 0 && render.Text.Contains("AlnoRio"), "Formulario generado con datos ficticios");
@@ -248,7 +248,7 @@ internal static class SelfTests
             ["real_hardware_queried"] = false,
             ["process_is_elevated"] = principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator),
             ["server_contacted"] = false,
-            ["client_version"] = "1.1.0"
+            ["client_version"] = Protocol.Version
         }.ToJsonString());
     }
 
@@ -293,26 +293,26 @@ internal static class SelfTests
     /// </summary>
     private static List<Dictionary<string, object?>> FakeWmi(string cls, string[] fields, string ns, string filter) => cls switch
     {
-        "Win32_BIOS" or "Win32_SystemEnclosure" => [D(("SerialNumber", "000123abc"))],
-        "Win32_ComputerSystemProduct" => [D(("IdentifyingNumber", "000123abc"))],
-        "Win32_ComputerSystem" => [D(("Manufacturer", "Fabricante ficticio"), ("Model", "Modelo ficticio"), ("TotalPhysicalMemory", 17179869184UL))],
-        "Win32_PhysicalMemory" => [D(("Capacity", 8589934592UL)), D(("Capacity", 8589934592UL))],
-        "Win32_Processor" => [D(("Name", "Procesador ficticio"))],
-        "Win32_OperatingSystem" => [D(("Caption", "Windows 11 Education ficticio"), ("Version", "10.0.00000"), ("BuildNumber", "00000"))],
+        "Win32_BIOS" or "Win32_SystemEnclosure" => [Row(("SerialNumber", "000123abc"))],
+        "Win32_ComputerSystemProduct" => [Row(("IdentifyingNumber", "000123abc"))],
+        "Win32_ComputerSystem" => [Row(("Manufacturer", "Fabricante ficticio"), ("Model", "Modelo ficticio"), ("TotalPhysicalMemory", 17179869184UL))],
+        "Win32_PhysicalMemory" => [Row(("Capacity", 8589934592UL)), Row(("Capacity", 8589934592UL))],
+        "Win32_Processor" => [Row(("Name", "Procesador ficticio"))],
+        "Win32_OperatingSystem" => [Row(("Caption", "Windows 11 Education ficticio"), ("Version", "10.0.00000"), ("BuildNumber", "00000"))],
         "MSFT_NetAdapter" when filter == "HardwareInterface = TRUE AND Virtual = FALSE" => [
-            D(("InterfaceType", 71), ("NdisPhysicalMedium", 9), ("InterfaceGuid", "wifi.invalid"), ("InterfaceIndex", 1), ("NetworkAddresses", new[] { "020000000001" }), ("PermanentAddress", "020000000002"), ("MediaConnectState", 1)),
-            D(("InterfaceType", 6), ("NdisPhysicalMedium", 14), ("InterfaceGuid", "ethernet.invalid"), ("InterfaceIndex", 2), ("NetworkAddresses", new[] { "020000000003" }), ("PermanentAddress", "020000000004"), ("MediaConnectState", 2))
+            Row(("InterfaceType", 71), ("NdisPhysicalMedium", 9), ("InterfaceGuid", "wifi.invalid"), ("InterfaceIndex", 1), ("NetworkAddresses", new[] { "020000000001" }), ("PermanentAddress", "020000000002"), ("MediaConnectState", 1)),
+            Row(("InterfaceType", 6), ("NdisPhysicalMedium", 14), ("InterfaceGuid", "ethernet.invalid"), ("InterfaceIndex", 2), ("NetworkAddresses", new[] { "020000000003" }), ("PermanentAddress", "020000000004"), ("MediaConnectState", 2))
         ],
-        "Win32_DiskDrive" => [D(("Index", 0), ("Model", "Disco ficticio"), ("Size", 500000000000UL), ("MediaType", "Fixed hard disk media"))],
+        "Win32_DiskDrive" => [Row(("Index", 0), ("Model", "Disco ficticio"), ("Size", 500000000000UL), ("MediaType", "Fixed hard disk media"))],
         "Win32_LogicalDisk" when filter == "DriveType = 3" => [
-            D(("DeviceID", "C:"), ("Size", 500000000000UL), ("FreeSpace", 100000000000UL)),
-            D(("DeviceID", "D:"), ("Size", 100000000000UL), ("FreeSpace", null))
+            Row(("DeviceID", "C:"), ("Size", 500000000000UL), ("FreeSpace", 100000000000UL)),
+            Row(("DeviceID", "D:"), ("Size", 100000000000UL), ("FreeSpace", null))
         ],
         _ => throw new InvalidDataException("Consulta fuera del alcance aprobado.")
     };
 
-    internal static Dictionary<string, object?> D(params (string A, object? B)[] values) =>
-        values.ToDictionary(x => x.A, x => x.B);
+    internal static Dictionary<string, object?> Row(params (string Key, object? Value)[] values) =>
+        values.ToDictionary(x => x.Key, x => x.Value);
 
     private sealed class WizardHandler : HttpMessageHandler
     {
